@@ -15,9 +15,11 @@ namespace SDM.Plugin.SDK.Registration
     {
     }
 
-    public class NamedAttribute<TService>(string name) : Attribute
+    public class NamedAttribute<TService> : Attribute
     {
-        public string Name { get; } = name;
+        public NamedAttribute(string name)
+        {
+        }
     }
 
     public static class RegistrationExtensions
