@@ -121,7 +121,7 @@ namespace Plugin.Vision.Camera.Basler.Drivers
 
         public override CameraParams GetParams()
         {
-            var parameters = new CameraParams
+            return new CameraParams
             {
                 Width = WidthCore,
                 Height = HeightCore,
@@ -154,8 +154,6 @@ namespace Plugin.Vision.Camera.Basler.Drivers
                 SupportsFeaturePersistence = false,
                 SupportsLineOutput = false
             };
-
-            return parameters;
         }
 
         private CapturedImage BuildImage(byte[] data)

@@ -40,9 +40,8 @@ namespace Plugin.Vision.Camera.Basler.Services
         {
             // Always returns an empty list because no SDK is available, so discovery finds no
             // cameras; each call logs a warning.
-            var cameras = new List<CameraEnumInfo>();
             _logger.Warn("Basler SDK未安装，无法枚举相机");
-            return cameras;
+            return new List<CameraEnumInfo>();
         }
     }
 }
